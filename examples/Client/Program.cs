@@ -9,9 +9,18 @@ namespace GALMEZA.Comm.Examples
     // A caller's handler for a TCP device: receives on each connect and prints what arrives.
     public class DeviceClient : ClientConnectionHandler
     {
+        // Set before our own Disconnect, whose socket shutdown can end a receive with 0 bytes.
+        private volatile bool closing;
+
         public DeviceClient(string target, int targetPort) : base(target, targetPort, NetProtocols.TCP)
         {
             OnSocketConnect += (ip, port) => BeginReceive(new StateObject { workSocket = TCPclient.Client });
+        }
+
+        public int Close()
+        {
+            closing = true;
+            return Disconnect();
         }
 
         public bool Send(string line)
@@ -38,8 +47,7 @@ namespace GALMEZA.Comm.Examples
             try
             {
                 var read = state.workSocket.EndReceive(ar, out SocketError error);
-                // OperationAborted: the socket was closed here, by Disconnect.
-                if (error == SocketError.OperationAborted) return;
+                if (closing) return;
                 CheckSocketDisconnection(error);
                 if (error != SocketError.Success) return;
                 // Zero bytes: the device closed the link.
@@ -62,12 +70,13 @@ namespace GALMEZA.Comm.Examples
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 2 || args.Length > 3 || !int.TryParse(args[1], out var port))
+            var connectTimeout = -1;
+            if (args.Length < 2 || args.Length > 3 || !int.TryParse(args[1], out var port)
+                || args.Length == 3 && !int.TryParse(args[2], out connectTimeout))
             {
                 Console.Error.WriteLine("Usage: Client <host> <port> [connectTimeoutMs]");
                 return 2;
             }
-            var connectTimeout = args.Length == 3 ? int.Parse(args[2]) : -1;
 
             Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
             var client = new DeviceClient(args[0], port);
@@ -87,7 +96,7 @@ namespace GALMEZA.Comm.Examples
             while ((line = Console.ReadLine()) != null)
                 if (!client.IsConnected || !client.Send(line)) Console.WriteLine("Not connected: line not sent.");
 
-            client.Disconnect();
+            client.Close();
             Log.CloseAndFlush();
             return 0;
         }
