@@ -124,6 +124,8 @@ namespace GALMEZA.Comm.Tests
             WaitFor(() => Logged("open retries expired", port) == 1);
             Assert.Equal(6, Logged("Opening connection", port));
             Assert.False(handler.IsConnected);
+            // The failed client is closed, not left open for the next try to replace.
+            Assert.Null(handler.Client.Client);
         }
 
         [Fact]

@@ -200,6 +200,8 @@ namespace GALMEZA.Comm.Sockets
                 // Blocks until TcpConnectCallback sets the event, so only one asynchronous connect
                 // is pending at a time.
                 ConnectionHandleEvent.WaitOne();
+                // A failed client is closed before the next pass replaces it.
+                if (!TCPclient.Connected) TCPclient.Close();
                 if (i-- <= 0) break;
             }
 
