@@ -58,7 +58,7 @@ namespace GALMEZA.Comm.Tests
 
         private static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 5000));
 
-        // OnSocketConnect is raised before the connect callback sets ReceiveTimeout; wait for both.
+        // Connected, with ReceiveTimeout set to ReadTimeout.
         private void WaitConnected() => WaitFor(() => handler.IsConnected && handler.Client.ReceiveTimeout == handler.ReadTimeout);
 
         private static int Logged(string text, int port) =>
@@ -80,11 +80,11 @@ namespace GALMEZA.Comm.Tests
         {
             handler = new Handler("127.0.0.1", Port) { ReadTimeout = 1234 };
             string ip = null;
-            var port = 0;
-            handler.OnSocketConnect += (i, p) => (ip, port) = (i, p);
+            int port = 0, timeout = 0;
+            handler.OnSocketConnect += (i, p) => (ip, port, timeout) = (i, p, handler.Client.ReceiveTimeout);
             handler.Connect(true);
             Assert.True(handler.IsConnected);
-            Assert.Equal(("127.0.0.1", Port), (ip, port));
+            Assert.Equal(("127.0.0.1", Port, 1234), (ip, port, timeout));
             Assert.Equal(1234, handler.Client.ReceiveTimeout);
         }
 
@@ -113,6 +113,14 @@ namespace GALMEZA.Comm.Tests
             handler.Connect();
             Assert.True(connected.Wait(5000));
             WaitConnected();
+            // A caller may disconnect as soon as it is told of the connect.
+            handler.Disconnect();
+            connected.Reset();
+            handler.OnSocketConnect += (_, _) => handler.Disconnect();
+            handler.Connect();
+            Assert.True(connected.Wait(5000));
+            Thread.Sleep(200);
+            Assert.False(handler.IsConnected);
         }
 
         [Fact]

@@ -222,8 +222,8 @@ namespace GALMEZA.Comm.Sockets
                     return;
                 }
 
-                SocketConnected(Target, TargetPort);
                 TCPclient.ReceiveTimeout = ReadTimeout;
+                SocketConnected(Target, TargetPort);
             }
             catch (Exception ex)
             {
@@ -275,8 +275,8 @@ namespace GALMEZA.Comm.Sockets
             {
                 if (clientHandle.Connected)
                 {
-                    SocketConnected(Target, TargetPort);
                     TCPclient.ReceiveTimeout = ReadTimeout;
+                    SocketConnected(Target, TargetPort);
                 }
             }
             else Log.Error("Client handler is null @ {Target}:{TargetPort}, socket closed?", Target, TargetPort);
@@ -326,8 +326,8 @@ namespace GALMEZA.Comm.Sockets
 
                 if (state && TCPclient.Connected)
                 {
-                    SocketConnected(Target, TargetPort);
                     TCPclient.ReceiveTimeout = ReadTimeout;
+                    SocketConnected(Target, TargetPort);
                 }
                 // Closing a failed client before the next pass stops each retry from leaving a
                 // socket open.
