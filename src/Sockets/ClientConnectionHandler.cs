@@ -300,7 +300,7 @@ namespace GALMEZA.Comm.Sockets
                 return;
             }
 
-            var state = false;
+            var completed = false;
 
             // Unlike the untimed path, this loop has no retry limit and runs until connected or
             // AbortPendingOperations is called.
@@ -312,8 +312,8 @@ namespace GALMEZA.Comm.Sockets
                 {
                     // Wait returns false on timeout without cancelling the connect task; the
                     // client is then closed below before a new one is made.
-                    state = TCPclient.ConnectAsync(Target, TargetPort).Wait(timeoutMs);
-                    Log.Debug("Connection task success: {Flag}", state);
+                    completed = TCPclient.ConnectAsync(Target, TargetPort).Wait(timeoutMs);
+                    Log.Debug("Connection task success: {Flag}", completed);
                 }
                 catch (SocketException e)
                 {
@@ -324,7 +324,7 @@ namespace GALMEZA.Comm.Sockets
                     Log.Error(e, "Client could not connect @ {Target}:{TargetPort}", Target, TargetPort);
                 }
 
-                if (state && TCPclient.Connected)
+                if (completed && TCPclient.Connected)
                 {
                     TCPclient.ReceiveTimeout = ReadTimeout;
                     SocketConnected(Target, TargetPort);
